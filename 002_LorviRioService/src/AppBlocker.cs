@@ -91,7 +91,7 @@ public sealed class AppBlocker
         {
             string path = p.MainModule?.FileName ?? "";
             if (path.Length == 0) return true;                              // không đọc được đường dẫn -> KHÔNG kill (an toàn)
-            if (path.StartsWith(_winDir, StringComparison.OrdinalIgnoreCase)) return true;  // app hệ thống trong C:\Windows
+            if (_winDir.Length > 0 && path.StartsWith(_winDir, StringComparison.OrdinalIgnoreCase)) return true;  // app hệ thống trong C:\Windows
             return false;                                                   // ngoài thư mục Windows -> chặn được
         }
         catch { return true; }                                              // truy cập bị từ chối (tiến trình protected) -> bỏ qua (an toàn)

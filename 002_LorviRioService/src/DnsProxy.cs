@@ -18,7 +18,11 @@ public sealed class DnsProxy : BackgroundService
     private readonly ILogger<DnsProxy> _log;
     private readonly ConfigStore _store;
     private readonly WebFilter _web = new();
+    // LORVIRIO_DNS_UPSTREAM (host:port) thay cho hai DNS công cộng mặc định.
     private static readonly IPEndPoint[] Upstream =
+        Environment.GetEnvironmentVariable("LORVIRIO_DNS_UPSTREAM") is { Length: > 0 } up
+            ? new[] { IPEndPoint.Parse(up) }
+            : new IPEndPoint[]
     {
         new(IPAddress.Parse("8.8.8.8"), 53), new(IPAddress.Parse("1.1.1.1"), 53)
     };

@@ -62,7 +62,7 @@ public class EnforcementWorker : BackgroundService
                 }
             }
             catch (Exception ex) { _logger.LogWarning(ex, "Vòng cưỡng chế lỗi"); }
-            await Task.Delay(TimeSpan.FromSeconds(2), stoppingToken);
+            try { await Task.Delay(TimeSpan.FromSeconds(2), stoppingToken); } catch (OperationCanceledException) { }
         }
         // Tắt service = trả lại trạng thái gốc
         _web.Clear();
@@ -79,7 +79,7 @@ public class EnforcementWorker : BackgroundService
         NetworkConfig.FlushDns();
     }
 
-    private static bool IsFiltering(EnforcementConfig cfg) =>
+    internal static bool IsFiltering(EnforcementConfig cfg) =>
         cfg.WebAllowlist || (!string.Equals(cfg.WebFilterMode, "off", StringComparison.OrdinalIgnoreCase)
                              && (cfg.WebBlockList.Count > 0 || cfg.BlockedCategories.Count > 0));
 
@@ -114,7 +114,7 @@ public static class FirewallGuard
         log.LogInformation("Đã bỏ chặn QUIC.");
     }
 
-    private static void Netsh(string args)
+    internal static void Netsh(string args)
     {
         try
         {

@@ -83,7 +83,7 @@ public sealed class WebFilter
         catch { }
     }
 
-    static void FlushDns()
+    internal static void FlushDns()
     {
         try
         {

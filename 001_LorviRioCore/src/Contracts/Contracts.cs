@@ -38,6 +38,11 @@ public sealed record DeviceRules(
     [property: JsonPropertyName("web_allowlist_mode")] bool WebAllowlistMode = false
 );
 
+public sealed record AppRule(
+    [property: JsonPropertyName("state")] string State,
+    [property: JsonPropertyName("limit_min")] int LimitMin = 0
+);
+
 public sealed class AppEnforce
 {
     public string Name { get; set; } = "";
