@@ -61,7 +61,7 @@ public sealed class EnforcementTests
     }
 
     [Fact]
-    public async Task FilteringOnPointsDnsAtTheProxyAndBlocksQuicOffRestoresBoth()
+    public async Task FilteringOnPointsDnsAtTheProxyAndBlocksQuicOffAndStopRestoreBoth()
     {
         var store = new ConfigStore(TestEnv.Log<ConfigStore>());
         var dns = new DnsProxy(TestEnv.Log<DnsProxy>(), store);
@@ -80,7 +80,13 @@ public sealed class EnforcementTests
         string restored = TestEnv.StubCalls(from);
         Assert.Contains("set dnsservers name=", restored);
         Assert.DoesNotContain("address=127.0.0.1", restored);
+
+        store.Update(new EnforcementConfig { WebBlockList = { "youtube.com" } });
+        Assert.True(await TestEnv.Until(() => TestEnv.StubCalls(from).Contains("add rule")));
+        from = new FileInfo(TestEnv.StubLog).Length;
         await worker.StopAsync(default);
+        Assert.Contains("delete rule", TestEnv.StubCalls(from));
+        Assert.Contains("set dnsservers name=", TestEnv.StubCalls(from));
         await dns.StopAsync(default);
     }
 }
