@@ -47,15 +47,21 @@ public class BlockPageServer : BackgroundService
         {
             string domain = (c.Request.UserHostName ?? c.Request.Url?.Host ?? "trang này").Split(':')[0];
             string path = c.Request.Url?.AbsolutePath ?? "/";
-            if (path.StartsWith("/__sk_req", StringComparison.OrdinalIgnoreCase))
-            {
-                _events.Enqueue(new BlockEvent { Kind = "webreq", Title = domain, Reason = "request" });
-                Write(c, "{\"ok\":true}", "application/json");
-                return;
-            }
-            Write(c, BlockPage.Render(domain), "text/html; charset=utf-8");
+            var (body, contentType) = Answer(domain, path, _events);
+            Write(c, body, contentType);
         }
         catch { }
+    }
+
+    /// <summary>Trả lời chung cho trang chặn HTTP và HTTPS: /__sk_req -> báo bố mẹ; còn lại -> trang chặn.</summary>
+    internal static (string Body, string ContentType) Answer(string domain, string path, BlockEventQueue events)
+    {
+        if (path.StartsWith("/__sk_req", StringComparison.OrdinalIgnoreCase))
+        {
+            events.Enqueue(new BlockEvent { Kind = "webreq", Title = domain, Reason = "request" });
+            return ("{\"ok\":true}", "application/json");
+        }
+        return (BlockPage.Render(domain), "text/html; charset=utf-8");
     }
 
     private static void Write(HttpListenerContext c, string body, string contentType)

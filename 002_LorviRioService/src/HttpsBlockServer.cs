@@ -58,14 +58,8 @@ public class HttpsBlockServer : BackgroundService
                 for (string? line; !string.IsNullOrEmpty(line = await reader.ReadLineAsync(ct));)
                     if (line.StartsWith("Host:", StringComparison.OrdinalIgnoreCase)) domain = line[5..].Trim().Split(':')[0];
                 if (domain.Length == 0) domain = "trang này";
-                string path = request.Length > 1 ? request[1] : "/";
-                if (path.StartsWith("/__sk_req", StringComparison.OrdinalIgnoreCase))
-                {
-                    _events.Enqueue(new BlockEvent { Kind = "webreq", Title = domain, Reason = "request" });
-                    await Write(ssl, "{\"ok\":true}", "application/json", ct);
-                    return;
-                }
-                await Write(ssl, BlockPage.Render(domain), "text/html; charset=utf-8", ct);
+                var (body, contentType) = BlockPageServer.Answer(domain, request.Length > 1 ? request[1] : "/", _events);
+                await Write(ssl, body, contentType, ct);
             }
             catch { }
         }
