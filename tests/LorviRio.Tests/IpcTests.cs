@@ -39,8 +39,13 @@ public sealed class IpcTests
         await ipc.StartAsync(default);
 
         using var http = new HttpClient();
-        var req = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1/__sk_req") { Headers = { Host = "youtube.com" } };
-        Assert.Contains("\"ok\":true", await (await http.SendAsync(req)).Content.ReadAsStringAsync());
+        string answer = "";
+        Assert.True(await TestEnv.Until(() =>
+        {
+            var req = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1/__sk_req") { Headers = { Host = "youtube.com" } };
+            try { answer = http.Send(req).Content.ReadAsStringAsync().Result; return true; } catch (HttpRequestException) { return false; }
+        }));
+        Assert.Contains("\"ok\":true", answer);
 
         using var pipe = new NamedPipeClientStream(".", IpcServer.PipeName, PipeDirection.In);
         await pipe.ConnectAsync(5000);
