@@ -50,7 +50,7 @@ public class BlockPageServer : BackgroundService
             var (body, contentType) = Answer(domain, path, _events);
             Write(c, body, contentType);
         }
-        catch { }
+        catch { c.Response.Abort(); }
     }
 
     /// <summary>Trả lời chung cho trang chặn HTTP và HTTPS: /__sk_req -> báo bố mẹ; còn lại -> trang chặn.</summary>

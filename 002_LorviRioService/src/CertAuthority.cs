@@ -1,5 +1,7 @@
+using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Principal;
 
 namespace LorviRio.Service;
 
@@ -27,7 +29,10 @@ public sealed class CertAuthority
         try
         {
             if (File.Exists(CaPath))
+            {
+                try { KeepToService(CaPath); } catch { }
                 return new X509Certificate2(CaPath, CaPass, X509KeyStorageFlags.Exportable);
+            }
         }
         catch { /* recreate */ }
         using RSA rsa = RSA.Create(2048);
@@ -38,8 +43,26 @@ public sealed class CertAuthority
             X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
         req.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(req.PublicKey, false));
         X509Certificate2 ca = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10));
-        try { Directory.CreateDirectory(Dir); File.WriteAllBytes(CaPath, ca.Export(X509ContentType.Pfx, CaPass)); } catch { }
+        try
+        {
+            Directory.CreateDirectory(Dir);
+            File.WriteAllBytes(CaPath, []);
+            KeepToService(CaPath);
+            File.WriteAllBytes(CaPath, ca.Export(X509ContentType.Pfx, CaPass));
+        }
+        catch { }
         return ca;
+    }
+
+    /// <summary>Khóa riêng của root CA: chỉ service (SYSTEM/Administrators, hoặc chủ file) đọc được.</summary>
+    private static void KeepToService(string path)
+    {
+        if (!OperatingSystem.IsWindows()) { File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite); return; }
+        var acl = new FileSecurity();
+        acl.SetAccessRuleProtection(true, false);
+        foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+            acl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid, null), FileSystemRights.FullControl, AccessControlType.Allow));
+        new FileInfo(path).SetAccessControl(acl);
     }
 
     private void InstallTrusted(Microsoft.Extensions.Logging.ILogger logger)

@@ -29,6 +29,7 @@ public sealed class BlockPageTests
         chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
         chain.ChainPolicy.CustomTrustStore.Add(X509CertificateLoader.LoadPkcs12FromFile(caFile, "lorvirio-local-ca"));
         Assert.True(chain.Build(leaf));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(caFile));
         Assert.StartsWith("HTTP/1.1 200", page);
         Assert.Contains(BlockPage.Render("youtube.com"), page);
 
