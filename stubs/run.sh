@@ -15,4 +15,4 @@ trap 'kill $(jobs -p) 2>/dev/null; pkill -x LorviRio.Agent || true' EXIT
 dnsmasq --keep-in-foreground --conf-file=/dev/null --no-resolv --no-hosts --addn-hosts="$PWD/stubs/hosts" \
     --listen-address=127.0.0.1 --bind-interfaces --port=5353 --pid-file= &
 python3 -m http.server 8088 --bind 127.0.0.1 --directory stubs/update-server >/dev/null 2>&1 &
-dotnet run --project 002_LorviRioService
+dotnet run --project LorviRio.Service
