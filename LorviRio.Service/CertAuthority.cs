@@ -18,7 +18,7 @@ public sealed class CertAuthority
     private readonly Dictionary<string, X509Certificate2> _leaf = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _lock = new();
 
-    public CertAuthority(Microsoft.Extensions.Logging.ILogger logger)
+    public CertAuthority(ILogger logger)
     {
         _ca = LoadOrCreate();
         InstallTrusted(logger);
@@ -65,7 +65,7 @@ public sealed class CertAuthority
         new FileInfo(path).SetAccessControl(acl);
     }
 
-    private void InstallTrusted(Microsoft.Extensions.Logging.ILogger logger)
+    private void InstallTrusted(ILogger logger)
     {
         try
         {

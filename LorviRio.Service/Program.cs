@@ -4,8 +4,8 @@ using LorviRio.Service;
 
 var builder = Host.CreateApplicationBuilder(args);
 builder.Services.AddWindowsService(o => o.ServiceName = "LorviRio Service");
-builder.Services.AddSingleton<LorviRio.Service.ConfigStore>();
-builder.Services.AddSingleton<LorviRio.Service.BlockEventQueue>();
+builder.Services.AddSingleton<ConfigStore>();
+builder.Services.AddSingleton<BlockEventQueue>();
 builder.Services.AddSingleton<DnsProxy>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<DnsProxy>());
 builder.Services.AddHostedService<EnforcementWorker>();
@@ -13,7 +13,7 @@ builder.Services.AddHostedService<WatchdogWorker>();
 builder.Services.AddHostedService<UpdateWorker>();
 builder.Services.AddHostedService<ConfigIpcServer>();
 builder.Services.AddHostedService<IpcServer>();
-builder.Services.AddHostedService<LorviRio.Service.BlockPageServer>();
-builder.Services.AddHostedService<LorviRio.Service.HttpsBlockServer>();
+builder.Services.AddHostedService<BlockPageServer>();
+builder.Services.AddHostedService<HttpsBlockServer>();
 
 builder.Build().Run();
