@@ -9,7 +9,7 @@ using LorviRio.Core.Contracts;
 namespace LorviRio.Service;
 
 /// <summary>
-/// v2 — DNS Proxy.
+/// DNS Proxy.
 /// Nhận mọi truy vấn DNS trên 127.0.0.1:53 (UDP và TCP). Miền được phép → chuyển tiếp tới DNS thật;
 /// còn lại → trả A=127.0.0.1, nên trình duyệt chỉ tới được máy cục bộ.
 /// </summary>
