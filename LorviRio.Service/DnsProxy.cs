@@ -40,7 +40,7 @@ public sealed class DnsProxy : BackgroundService
     };
 
     // Miền phụ đi kèm siêu ứng dụng, được cho phép thêm khi đang khóa Allowlist.
-    private static readonly Dictionary<string, string[]> Bundle = new()
+    private static readonly Dictionary<string, string[]> AllowBundle = new()
     {
         ["facebook.com"] = new[] { "fbcdn.net", "facebook.net", "fbsbx.com", "fb.com", "messenger.com" },
         ["youtube.com"] = new[] { "ytimg.com", "googlevideo.com", "ggpht.com", "youtu.be", }
@@ -176,7 +176,7 @@ public sealed class DnsProxy : BackgroundService
         foreach (var d in allow)
         {
             yield return d;
-            if (Bundle.TryGetValue(d.ToLowerInvariant(), out var more))
+            if (AllowBundle.TryGetValue(d.ToLowerInvariant(), out var more))
                 foreach (var m in more) yield return m;
         }
     }
